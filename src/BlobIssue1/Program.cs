@@ -15,7 +15,7 @@ namespace UploadBlobSample
 {
     public class Program
     {
-        private static string m_manifest = AppDomain.CurrentDomain.BaseDirectory + "\\manifest.xml";  
+        private static string m_manifest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "manifest.xml");  
         private static string m_month = DateTime.UtcNow.ToString("yyyy-MM");
         private static string m_day = DateTime.UtcNow.ToString("dd");
         private static CloudBlobContainer container;
@@ -138,7 +138,10 @@ namespace UploadBlobSample
                 {
                     if (dr["Type"].ToString() == UploadBlob.Common.UploadFileType.Month.ToString())
                     {
-                    fileName = m_month + "\\" + m_day + "_" + Path.GetPathRoot(fileName).Substring(0, 2) ;
+                    string root = Path.GetPathRoot(Path.GetFullPath(fileName));
+                    fileName = m_month + "/" + m_day + "_" + root.Substring(0, Math.Min(2, root.Length));
+                    foreach (CloudBlob blob in container.ListBlobs(fileName, true))
+                        blob.DeleteIfExists();
                     }
 
                 }
@@ -150,7 +153,7 @@ namespace UploadBlobSample
             CloudBlockBlob blob = container.GetBlockBlobReference(fileName);
             
             //读取本地文件并上传至 blob
-            blob.UploadFromFile(fileName, FileMode.Open);
+            blob.UploadFromFile(fileName);
         }
 
         private static void UploadFileForMonth(string orignFile, string fileName)
