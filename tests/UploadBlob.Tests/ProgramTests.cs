@@ -1,6 +1,7 @@
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -80,7 +81,7 @@ namespace UploadBlob.Tests
         [Fact]
         public void ReadXmlReadsBothListsAndIsEmptyOnBadXml()
         {
-            System.Data.DataSet manifest = Program.ReadXml(Write("m.xml", "<manifest>" + Up("a.txt", "Month") + Down("d", "l", "true") + "</manifest>"));
+            DataSet manifest = Program.ReadXml(Write("m.xml", "<manifest>" + Up("a.txt", "Month") + Down("d", "l", "true") + "</manifest>"));
             Assert.Equal("Month", manifest.Tables["UploadList"].Rows[0]["Type"]);
             Assert.Equal("l", manifest.Tables["DownloadList"].Rows[0]["localDirectory"]);
             Assert.Empty(Program.ReadXml(Write("bad.xml", "<manifest><UploadList>")).Tables);
