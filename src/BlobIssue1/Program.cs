@@ -138,10 +138,10 @@ namespace UploadBlobSample
                 {
                     if (dr["Type"].ToString() == UploadBlob.Common.UploadFileType.Month.ToString())
                     {
-                    string root = Path.GetPathRoot(Path.GetFullPath(fileName));
-                    fileName = m_month + "/" + m_day + "_" + root.Substring(0, Math.Min(2, root.Length));
-                    foreach (CloudBlob blob in container.ListBlobs(fileName, true))
-                        blob.DeleteIfExists();
+                        string root = Path.GetPathRoot(Path.GetFullPath(fileName));
+                        fileName = m_month + "/" + m_day + "_" + root.Substring(0, Math.Min(2, root.Length));
+                        foreach (CloudBlob blob in container.ListBlobs(fileName, true))
+                            blob.DeleteIfExists();
                     }
 
                 }
